@@ -418,8 +418,15 @@ namespace TeltaLin
 			{
 				// One table row per message, plus room below it for the error line and the
 				// summary.
-				Console.SetWindowSize(120, TestMessages.Count + 5);
-				Console.SetBufferSize(120, 3 * TestMessages.Count + 5);
+				try
+				{
+					Console.SetWindowSize(120, TestMessages.Count + 5);
+					Console.SetBufferSize(120, 3 * TestMessages.Count + 5);
+				}
+				catch (NotImplementedException)
+				{
+					// Mono's terminal driver cannot size its buffer; the terminal keeps its size.
+				}
 				for (int i = 0; i < TestMessages.Count; ++i)
 				{
 					Console.SetCursorPosition(0, i);
