@@ -240,7 +240,9 @@ namespace TeltaLin
 			// send an initial set of requests...
 			for (int i = 0; i < TestMessages.Count; ++i)
 			{
-				availableMessages.Add(i);
+				// Entries that only receive messages never go into the pool.
+				if (TestMessages[i].request != null)
+					availableMessages.Add(i);
 			}
 			// Size of the first batch: half the messages plus one, capped at 25. For example, 10
 			// messages give 1 + 10*50/100 = 6. Each response then sends one more message, so the
@@ -388,10 +390,14 @@ namespace TeltaLin
 			{
 				int index;
 
+				// Every entry is already in flight, as when -n asks for more than there are.
+				if (availableMessages.Count == 0)
+					return;
+
 				do
 				{
-					// Pick a random pool entry until it has a request. Entries are added back only
-					// when they have a request, so the pool should hold no null request. The lock
+					// Pick a random pool entry until it has a request. Entries are added only
+					// when they have a request, so the pool holds no null request. The lock
 					// is also what keeps two response threads from drawing the same entry.
 					index = availableMessages[random.Next(availableMessages.Count)];
 				} while (TestMessages[index].request == null);

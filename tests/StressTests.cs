@@ -36,10 +36,13 @@ namespace TeltaLin.Tests
 				{
 					p.StandardInput.Close();
 					Task<string> err = p.StandardError.ReadToEndAsync();
-					string output = p.StandardOutput.ReadToEnd();
-					Assert.True(p.WaitForExit(60000));
-					Assert.True(p.ExitCode == 0, output + err.Result);
-					return output + err.Result;
+					Task<string> output = p.StandardOutput.ReadToEndAsync();
+					bool exited = p.WaitForExit(60000);
+					if (!exited)
+						p.Kill();
+					Assert.True(exited, "Stress.exe hung");
+					Assert.True(p.ExitCode == 0, output.Result + err.Result);
+					return output.Result + err.Result;
 				}
 			}
 			finally
@@ -66,10 +69,12 @@ namespace TeltaLin.Tests
 			Assert.Contains("Press Enter to quit", output);
 		}
 
-		[Fact]
-		public void ExampleCountsRequestsAndResponses()
+		[Theory]
+		[InlineData("-t 1")]
+		[InlineData("-t 1 -n 6")]
+		public void ExampleCountsRequestsAndResponses(string args)
 		{
-			string output = Run("-t 1", typeof(ExampleStress).Assembly.Location);
+			string output = Run(args, typeof(ExampleStress).Assembly.Location);
 			Timespan(output);
 			int i = 0;
 			foreach (TestParams tp in new ExampleStress().GetWACPMessages())
