@@ -58,10 +58,10 @@ namespace TeltaLin
 							i = args.Length;
 							break;
 						}
-						int num = int.Parse(args[i]);
-						if (num > 0)
+						int seconds = int.Parse(args[i]);
+						if (seconds > 0)
 						{
-							stressDuration = num;
+							stressDuration = seconds;
 							++i;
 						}
 						else
@@ -117,7 +117,7 @@ namespace TeltaLin
 			// Time runs from the connect event, not from program start. If the device never
 			// connects, start keeps its default value.
 			stop = DateTime.Now;
-			TimeSpan total1 = stop - start;
+			TimeSpan elapsed = stop - start;
 
 			// wait a bit for all inflight messages to execute
 			System.Threading.Thread.Sleep(2000);
@@ -127,7 +127,7 @@ namespace TeltaLin
 
 			// final output
 			Console.SetCursorPosition(0, TestMessages.Count + 3);
-			Console.WriteLine("Timespan (seconds)       : {0}", total1.TotalSeconds);
+			Console.WriteLine("Timespan (seconds)       : {0}", elapsed.TotalSeconds);
 			for (int i = 0; i < TestMessages.Count; ++i)
 			{
 				Console.WriteLine("{0} : {1}/{2} diff = {3}",
