@@ -49,7 +49,7 @@ namespace TeltaLin
 				if (Equals(tp.request, id) && tp.requestObj == obj)
 					return tp.index;
 			}
-			return -1;
+			return TestParams.INVALID_MESSAGE_ID;
 		}
 
 		public int ResponseMessageIndex(WACPClassId id, DMOIB obj)
@@ -60,7 +60,7 @@ namespace TeltaLin
 				if (Equals(tp.response, id) && tp.requestObj == obj)
 					return tp.index;
 			}
-			return -1;
+			return TestParams.INVALID_MESSAGE_ID;
 		}
 
 		#endregion

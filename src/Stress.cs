@@ -267,17 +267,17 @@ namespace TeltaLin
 		/// </summary>
 		static bool d_Error(Device sender, DDS_WACP_CDLL.FmERROR.CErrEStd.Species Error, WACPClassId MsgClassId, DMOIB Object)
 		{
-			int index = -1;
+			int index = TestParams.INVALID_MESSAGE_ID;
 			lock (TestMessages)
 			{
 				// find this message in the list...
 				foreach (ITeltaLin stresslet in stresslets)
 				{
 					index = stresslet.RequestMessageIndex(MsgClassId, Object);
-					if (index != -1)
+					if (index != TestParams.INVALID_MESSAGE_ID)
 						break;
 				}
-				if (index != -1)
+				if (index != TestParams.INVALID_MESSAGE_ID)
 				{
 					// Marks go in column 25 onward. The count is taken modulo 90, so the row wraps
 					// back and overwrites old marks. A means an error code of zero, N any other
@@ -315,17 +315,17 @@ namespace TeltaLin
 		/// </summary>
 		static bool d_OutgoingMessage(Device sender, WACPClassId MsgClassId, DMOIB Object)
 		{
-			int index = -1;
+			int index = TestParams.INVALID_MESSAGE_ID;
 			lock (TestMessages)
 			{
 				// find this message in the list...
 				foreach (ITeltaLin stresslet in stresslets)
 				{
 					index = stresslet.RequestMessageIndex(MsgClassId, Object);
-					if (index != -1)
+					if (index != TestParams.INVALID_MESSAGE_ID)
 						break;
 				}
-				if (index != -1)
+				if (index != TestParams.INVALID_MESSAGE_ID)
 				{
 					Console.SetCursorPosition(TestMessages[index].numRequests % 90 + 25, index);
 					Console.Write("?");
@@ -343,11 +343,11 @@ namespace TeltaLin
 		/// <param name="Object">the WACP response class object</param>
 		static bool d_Message(Device sender, WACPClassId MsgClassId, DMOIB Object)
 		{
-			int index = -1;
+			int index = TestParams.INVALID_MESSAGE_ID;
 			foreach (ITeltaLin stresslet in stresslets)
 			{
 				index = stresslet.ResponseMessageIndex(MsgClassId, Object);
-				if (index != -1)
+				if (index != TestParams.INVALID_MESSAGE_ID)
 					break;
 			}
 
@@ -358,7 +358,7 @@ namespace TeltaLin
 
 			lock (TestMessages)
 			{
-				if (index != -1)
+				if (index != TestParams.INVALID_MESSAGE_ID)
 				{
 					Console.SetCursorPosition(TestMessages[index].numResponses % 90 + 25, index);
 					Console.Write("+");
@@ -371,12 +371,12 @@ namespace TeltaLin
 			{
 				// Only entries that have a request go back into the pool. Entries that only
 				// receive messages would otherwise be drawn by SendRandomMessage.
-				if (index != -1 && TestMessages[index].request != null)
+				if (index != TestParams.INVALID_MESSAGE_ID && TestMessages[index].request != null)
 				{
 					availableMessages.Add(index);
 				}
 			}
-			if (index != -1 && TestMessages[index].request != null)
+			if (index != TestParams.INVALID_MESSAGE_ID && TestMessages[index].request != null)
 				SendRandomMessage();
 			return true;
 		}

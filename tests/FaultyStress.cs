@@ -28,12 +28,12 @@ namespace TeltaLin.Tests
 
 		public int RequestMessageIndex(WACPClassId id, DMOIB obj)
 		{
-			return -1;
+			return TestParams.INVALID_MESSAGE_ID;
 		}
 
 		public int ResponseMessageIndex(WACPClassId id, DMOIB obj)
 		{
-			return -1;
+			return TestParams.INVALID_MESSAGE_ID;
 		}
 	}
 
